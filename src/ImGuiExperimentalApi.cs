@@ -308,16 +308,16 @@ public sealed class ImGuiExperimentalApi : DisposableReactiveObject, IScriptingA
     }
 
     /// <summary>
-    /// The hook is installed once per process. A loader already set on ImGuiEx is left alone.
+    /// The hook is installed once per process. A loader already set on ImGuiHelper is left alone.
     /// </summary>
     private static void SetupLoadResource()
     {
-        if (ImGuiEx.LoadResource != null)
+        if (ImGuiHelper.LoadResource != null)
         {
             return;
         }
         
-        ImGuiEx.LoadResource = (url, ct) =>
+        ImGuiHelper.LoadResource = (url, ct) =>
         {
             if (string.IsNullOrEmpty(url))
             {
@@ -362,13 +362,13 @@ public sealed class ImGuiExperimentalApi : DisposableReactiveObject, IScriptingA
             Log.Info($"Creating new overlay resource for {overlay}");
             Overlay = overlay;
             // These process-wide hooks point at this overlay while the resource is alive.
-            ImGuiEx.Overlay = overlay;
-            ImGuiEx.CreateTextureFromRgba32 = (name, img) =>
+            ImGuiHelper.Overlay = overlay;
+            ImGuiHelper.CreateTextureFromRgba32 = (name, img) =>
             {
                 overlay.AddOrGetImagePointer(name, img, true, out var intPtr);
                 return intPtr;
             };
-            ImGuiEx.ReleaseTexture = name =>
+            ImGuiHelper.ReleaseTexture = name =>
             {
                 return overlay.RemoveImage(name);
             };
@@ -379,11 +379,11 @@ public sealed class ImGuiExperimentalApi : DisposableReactiveObject, IScriptingA
                     Log.Info($"Overlay resource is being disposed for {overlay}");
                     // The hooks are cleared only if they still point at this overlay, so an
                     // overlay that replaced them is not unhooked.
-                    if (ImGuiEx.Overlay == Overlay)
+                    if (ImGuiHelper.Overlay == Overlay)
                     {
-                        ImGuiEx.Overlay = null;
-                        ImGuiEx.CreateTextureFromRgba32 = null;
-                        ImGuiEx.ReleaseTexture = null;
+                        ImGuiHelper.Overlay = null;
+                        ImGuiHelper.CreateTextureFromRgba32 = null;
+                        ImGuiHelper.ReleaseTexture = null;
                     }
                     Overlay.Anchors.Dispose();
                 }

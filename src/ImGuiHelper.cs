@@ -288,6 +288,42 @@ public static partial class ImGuiHelper
     }
     
     /// <summary>
+    /// Draws one value cell: a Matrix4x4 as a 4x4 table with its text as tooltip, null as
+    /// "&lt;null&gt;", anything else as its text.
+    /// </summary>
+    private static void RenderToImGui(object value)
+    {
+        switch (value)
+        {
+            case Matrix4x4 matrix:
+                if (ImGui.BeginTable("matrix", 4))
+                {
+                    for (var row = 0; row < 4; row++)
+                    {
+                        ImGui.TableNextRow();
+                        for (var col = 0; col < 4; col++)
+                        {
+                            ImGui.TableNextColumn();
+                            ImGui.TextUnformatted($"{GetMatrixElement(matrix, row, col):F4}");
+                        }
+                    }
+                    ImGui.EndTable();
+                }
+                if (ImGui.IsItemHovered())
+                {
+                    ImGui.SetTooltip(MatrixToString(matrix));
+                }
+                break;
+            case null:
+                ImGui.TextUnformatted("<null>");
+                break;
+            default:
+                ImGui.TextUnformatted(value.ToString());
+                break;
+        }
+    }
+
+    /// <summary>
     /// Row and column are zero-based; anything outside 0-3 yields 0 rather than throwing.
     /// </summary>
     private static float GetMatrixElement(Matrix4x4 m, int row, int col) => (row, col) switch

@@ -17,7 +17,7 @@ namespace LorraLia.ImGuiSdk
         {
             // The range checks use offset arithmetic and rely on each run being contiguous in both
             // enums. For example, F5 is F1 + 4 on both sides.
-            if (imGuiKey >= ImGuiKey.F1 && imGuiKey <= ImGuiKey.F24)
+            if (imGuiKey >= ImGuiKey.F1 && imGuiKey <= ImGuiKey.F12)
             {
                 return Keys.F1 + (imGuiKey - ImGuiKey.F1);
             }
@@ -32,9 +32,9 @@ namespace LorraLia.ImGuiSdk
                 return Keys.A + (imGuiKey - ImGuiKey.A);
             }
 
-            if (imGuiKey >= ImGuiKey.Key0 && imGuiKey <= ImGuiKey.Key9)
+            if (imGuiKey >= ImGuiKey._0 && imGuiKey <= ImGuiKey._9)
             {
-                return Keys.D0 + (imGuiKey - ImGuiKey.Key0);
+                return Keys.D0 + (imGuiKey - ImGuiKey._0);
             }
 
             // KeypadEnter and Enter both map to Keys.Enter. The reverse direction therefore always
@@ -87,11 +87,9 @@ namespace LorraLia.ImGuiSdk
                 ImGuiKey.KeypadSubtract => Keys.Subtract,
                 ImGuiKey.KeypadAdd => Keys.Add,
                 ImGuiKey.KeypadEnter => Keys.Enter,
-                ImGuiKey.AppBack => Keys.BrowserBack,
-                ImGuiKey.AppForward => Keys.BrowserForward,
-                ImGuiKey.ModCtrl => Keys.ControlKey,
-                ImGuiKey.ModShift => Keys.ShiftKey,
-                ImGuiKey.ModAlt => Keys.Menu,
+                ImGuiKey.ImGuiMod_Ctrl => Keys.ControlKey,
+                ImGuiKey.ImGuiMod_Shift => Keys.ShiftKey,
+                ImGuiKey.ImGuiMod_Alt => Keys.Menu,
                 _ => Keys.None
             };
         }
@@ -113,10 +111,10 @@ namespace LorraLia.ImGuiSdk
 
             if (winFormsKey >= ((int) Keys.D0) && winFormsKey  <= ((int) Keys.D9))
             {
-                return ImGuiKey.Key0 + (winFormsKey - ((int) Keys.D0));
+                return ImGuiKey._0 + (winFormsKey - ((int) Keys.D0));
             }
 
-            if (winFormsKey >= ((int) Keys.F1) && winFormsKey  <= ((int) Keys.F24))
+            if (winFormsKey >= ((int) Keys.F1) && winFormsKey  <= ((int) Keys.F12))
             {
                 return ImGuiKey.F1 + (winFormsKey - ((int) Keys.F1));
             }
@@ -175,11 +173,9 @@ namespace LorraLia.ImGuiSdk
                 (int) Keys.RMenu => ImGuiKey.RightAlt,
                 (int)  Keys.RWin => ImGuiKey.RightSuper,
                 (int) Keys.Apps => ImGuiKey.Menu,
-                (int) Keys.BrowserBack => ImGuiKey.AppBack,
-                (int) Keys.BrowserForward => ImGuiKey.AppForward,
-                (int) Keys.ControlKey => ImGuiKey.ModCtrl,
-                (int) Keys.ShiftKey => ImGuiKey.ModShift,
-                (int) Keys.Menu => ImGuiKey.ModAlt,
+                (int) Keys.ControlKey => ImGuiKey.ImGuiMod_Ctrl,
+                (int) Keys.ShiftKey => ImGuiKey.ImGuiMod_Shift,
+                (int) Keys.Menu => ImGuiKey.ImGuiMod_Alt,
                 _ => ImGuiKey.None
             };
         }

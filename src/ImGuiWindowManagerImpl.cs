@@ -173,7 +173,7 @@ internal sealed class ImGuiWindowManagerImpl : ICanBeDisplayedInImGui
         {
             if (ImGui.TreeNodeEx($"Window {window.Id}##window-{window.InstanceId}"))
             {
-                ImGuiEx.DisplayPropertyGrid(window);
+                ImGuiHelper.DisplayPropertyGrid(window);
                 ImGui.TreePop();
             }
         }
