@@ -24,7 +24,6 @@ public abstract class Overlay : IDisposable
     private long lastTextureId;
     private FontReplacement pendingFontReplacement;
     private Thread loopThread;
-    private nint context;
 
     protected Overlay(string windowTitle, int width, int height)
     {
@@ -50,7 +49,7 @@ public abstract class Overlay : IDisposable
         {
             try
             {
-                RunFrames();
+                RunLoop();
                 finished.SetResult();
             }
             catch (Exception e)
@@ -63,8 +62,7 @@ public abstract class Overlay : IDisposable
     }
 
     /// <summary>
-    /// Ends the loop; called from another thread, it returns once the last frame is done, so the
-    /// last frame's draw data stays readable.
+    /// Ends the loop; called from another thread, it returns once the loop has ended.
     /// </summary>
     public void Close()
     {
@@ -85,11 +83,6 @@ public abstract class Overlay : IDisposable
     protected virtual void Dispose(bool disposing)
     {
         Close();
-        if (loopThread != Thread.CurrentThread && context != 0)
-        {
-            ImGui.DestroyContext(context);
-            context = 0;
-        }
     }
 
     protected virtual Task PostInitialized() => Task.CompletedTask;
@@ -115,9 +108,21 @@ public abstract class Overlay : IDisposable
 
     public bool RemoveImage(string name) => images.TryRemove(name, out _);
 
-    private unsafe void RunFrames()
+    private void RunLoop()
     {
-        context = ImGui.CreateContext();
+        var context = ImGui.CreateContext();
+        try
+        {
+            RunFrames(context);
+        }
+        finally
+        {
+            ImGui.DestroyContext(context);
+        }
+    }
+
+    private unsafe void RunFrames(nint context)
+    {
         ImGui.SetCurrentContext(context);
         var io = ImGui.GetIO();
         io.NativePtr->IniFilename = null;
