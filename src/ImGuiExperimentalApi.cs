@@ -295,9 +295,6 @@ public sealed class ImGuiExperimentalApi : DisposableReactiveObject, IScriptingA
                     Log.Warn($"ImGui handler Render exception, method: {handler.Method}, target: {handler.Target}, backoff: {new { backoff, backoffUntilTimestamp, minBackoff = 100, ticksPerMs }}", e);
                     backoff = Math.Min(backoff * 2, 5000);
                     backoffUntilTimestamp = Stopwatch.GetTimestamp() + (long) (backoff * ticksPerMs);
-                    // Rethrowing passes the error to the WhenRender subscription after the backoff
-                    // has been recorded.
-                    throw;
                 }
             }
             else if (Stopwatch.GetTimestamp() >= backoffUntilTimestamp)

@@ -26,10 +26,9 @@ internal sealed class OsdOverlay : Overlay
     /// </summary>
     private readonly ReplaySubject<Unit> whenInitialized = new(1);
     /// <summary>
-    /// Actions are held weakly, so a queued action whose delegate is collected before the next
-    /// frame is skipped.
+    /// Queued actions are held until the next frame runs them; nothing else holds a RunOnce action.
     /// </summary>
-    private readonly ConcurrentQueue<WeakReference<Action>> actionsToRun = new();
+    private readonly ConcurrentQueue<Action> actionsToRun = new();
         
     private long createdAt;
     private long firstRenderAt;
@@ -102,7 +101,7 @@ internal sealed class OsdOverlay : Overlay
         
     public void RenderOnce(Action action)
     {
-        actionsToRun.Enqueue(new WeakReference<Action>(action));
+        actionsToRun.Enqueue(action);
     }
 
     private void HandleFirstRender()
@@ -141,10 +140,7 @@ internal sealed class OsdOverlay : Overlay
         {
             while (!actionsToRun.IsEmpty && actionsToRun.TryDequeue(out var action))
             {
-                if (action.TryGetTarget(out var actionToInvoke))
-                {
-                    actionToInvoke();
-                }
+                action();
             }
 
             var timestamp = Stopwatch.GetTimestamp();

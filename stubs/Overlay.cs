@@ -23,7 +23,10 @@ public abstract class Overlay : IDisposable
     private readonly ConcurrentDictionary<string, (Image<Rgba32> Image, nint Handle)> images = new();
     private long lastTextureId;
     private FontReplacement pendingFontReplacement;
-    private Thread loopThread;
+    /// <summary>
+    /// ImGui's current context is one per process: overlays take turns, a frame at a time.
+    /// </summary>
+    private static readonly object ImGuiTurn = new();
 
     protected Overlay(string windowTitle, int width, int height)
     {
@@ -45,7 +48,7 @@ public abstract class Overlay : IDisposable
     public Task Run()
     {
         var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        loopThread = new Thread(() =>
+        new Thread(() =>
         {
             try
             {
@@ -56,23 +59,14 @@ public abstract class Overlay : IDisposable
             {
                 finished.SetException(e);
             }
-        }) { IsBackground = true, Name = title };
-        loopThread.Start();
+        }) { IsBackground = true, Name = title }.Start();
         return finished.Task;
     }
 
     /// <summary>
-    /// Ends the loop; called from another thread, it returns once the loop has ended.
+    /// Ends the loop after the frame in progress.
     /// </summary>
-    public void Close()
-    {
-        closing.Cancel();
-        var thread = loopThread;
-        if (thread != null && thread != Thread.CurrentThread)
-        {
-            thread.Join();
-        }
-    }
+    public void Close() => closing.Cancel();
 
     public void Dispose()
     {
@@ -110,59 +104,80 @@ public abstract class Overlay : IDisposable
 
     private void RunLoop()
     {
-        var context = ImGui.CreateContext();
+        nint context;
+        lock (ImGuiTurn)
+        {
+            context = ImGui.CreateContext();
+            ImGui.SetCurrentContext(context);
+            Initialize();
+        }
         try
         {
-            RunFrames(context);
+            PostInitialized().GetAwaiter().GetResult();
+            var frameStart = Stopwatch.GetTimestamp();
+            while (!closing.IsCancellationRequested)
+            {
+                lock (ImGuiTurn)
+                {
+                    ImGui.SetCurrentContext(context);
+                    RunFrame(ref frameStart);
+                }
+                Pace(frameStart);
+            }
         }
         finally
         {
-            ImGui.DestroyContext(context);
+            lock (ImGuiTurn)
+            {
+                ImGui.DestroyContext(context);
+            }
         }
     }
 
-    private unsafe void RunFrames(nint context)
+    private unsafe void Initialize()
     {
-        ImGui.SetCurrentContext(context);
         var io = ImGui.GetIO();
         io.NativePtr->IniFilename = null;
         io.DisplaySize = size;
         io.Fonts.Build();
-        PostInitialized().GetAwaiter().GetResult();
+    }
 
-        var frameStart = Stopwatch.GetTimestamp();
-        while (!closing.IsCancellationRequested)
+    private unsafe void RunFrame(ref long frameStart)
+    {
+        var io = ImGui.GetIO();
+        var fontReplacement = Interlocked.Exchange(ref pendingFontReplacement, null);
+        if (fontReplacement != null)
         {
-            ImGui.SetCurrentContext(context);
-            var fontReplacement = Interlocked.Exchange(ref pendingFontReplacement, null);
-            if (fontReplacement != null)
-            {
-                io.Fonts.Clear();
-                var fontConfig = ImGuiNative.ImFontConfig_ImFontConfig();
-                fontReplacement(fontConfig);
-                ImGuiNative.ImFontConfig_destroy(fontConfig);
-                io.Fonts.Build();
-            }
+            io.Fonts.Clear();
+            var fontConfig = ImGuiNative.ImFontConfig_ImFontConfig();
+            fontReplacement(fontConfig);
+            ImGuiNative.ImFontConfig_destroy(fontConfig);
+            io.Fonts.Build();
+        }
 
-            var now = Stopwatch.GetTimestamp();
-            io.DeltaTime = Math.Max((float)Stopwatch.GetElapsedTime(frameStart, now).TotalSeconds, 1e-4f);
-            frameStart = now;
-            ImGui.NewFrame();
-            Render();
-            ImGui.Render();
+        var now = Stopwatch.GetTimestamp();
+        io.DeltaTime = Math.Max((float)Stopwatch.GetElapsedTime(frameStart, now).TotalSeconds, 1e-4f);
+        frameStart = now;
+        ImGui.NewFrame();
+        Render();
+        ImGui.Render();
+    }
 
-            // FPSLimit paces the frames when set, else VSync at 60 a second, else the loop only yields.
-            var framesPerSecond = FPSLimit > 0 ? FPSLimit : VSync ? 60 : 0;
-            if (framesPerSecond == 0)
-            {
-                Thread.Yield();
-                continue;
-            }
-            var wait = Stopwatch.GetElapsedTime(Stopwatch.GetTimestamp(), frameStart + Stopwatch.Frequency / framesPerSecond);
-            if (wait > TimeSpan.Zero)
-            {
-                closing.Token.WaitHandle.WaitOne(wait);
-            }
+    /// <summary>
+    /// FPSLimit paces the frames when set, else VSync at 60 a second, else the loop only yields.
+    /// </summary>
+    private void Pace(long frameStart)
+    {
+        var framesPerSecond = FPSLimit > 0 ? FPSLimit : VSync ? 60 : 0;
+        if (framesPerSecond == 0)
+        {
+            Thread.Yield();
+            return;
+        }
+        var wait = Stopwatch.GetElapsedTime(Stopwatch.GetTimestamp(), frameStart + Stopwatch.Frequency / framesPerSecond);
+        if (wait > TimeSpan.Zero)
+        {
+            closing.Token.WaitHandle.WaitOne(wait);
         }
     }
 }

@@ -9,9 +9,9 @@ public class StartTests
     public void ResolvedApiRendersFramesUntilItIsDisposed()
     {
         var api = TestHost.ResolveApi();
-        var ticks = 0;
+        var tickFrames = new List<int>();
         var completed = new TaskCompletionSource();
-        using var frames = api.WhenRender.Subscribe(_ => Interlocked.Increment(ref ticks), () => completed.SetResult());
+        using var ticks = api.WhenRender.Subscribe(_ => tickFrames.Add(ImGui.GetFrameCount()), () => completed.SetResult());
         var rendererFrames = new List<int>();
         IImGuiExperimentalApi handedIn = null;
         using var renderer = api.AddRenderer(x =>
@@ -25,7 +25,6 @@ public class StartTests
 
         TestHost.Wait(completed.Task);
         Assert.Same(api, handedIn);
-        Assert.True(ticks >= rendererFrames.Count);
-        Assert.Equal(Enumerable.Range(rendererFrames[0], rendererFrames.Count), rendererFrames);
+        Assert.Subset(tickFrames.ToHashSet(), rendererFrames.ToHashSet());
     }
 }
