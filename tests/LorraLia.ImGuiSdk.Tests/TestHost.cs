@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Reactive.Disposables;
+using ImGuiNET;
 using LorraLia.Scripting.Services;
 using Unity;
 
@@ -73,5 +75,34 @@ internal static class TestHost
         var frames = 0;
         using var subscription = api.WhenRender.Subscribe(_ => Interlocked.Increment(ref frames));
         WaitUntil(() => Volatile.Read(ref frames) >= count);
+    }
+
+    /// <summary>
+    /// Draws inside a frame, in a window of its own, and returns the text that ImGui logged.
+    /// </summary>
+    public static string DrawnText(this IImGuiExperimentalApi api, Action draw)
+    {
+        return api.InFrame(() =>
+        {
+            ImGui.Begin("test");
+            // Depth 0: logging opens no tree node by itself.
+            ImGui.LogToClipboard(0);
+            draw();
+            ImGui.LogFinish();
+            ImGui.End();
+            return ImGui.GetClipboardText();
+        });
+    }
+
+    /// <summary>
+    /// The window list is process-wide: closes every window and lets the overlay remove them.
+    /// </summary>
+    public static IDisposable ClosingAllWindows(this IImGuiExperimentalApi api)
+    {
+        return Disposable.Create(() =>
+        {
+            ImGuiWindowManager.CloseAll();
+            api.WaitFrames(2);
+        });
     }
 }
