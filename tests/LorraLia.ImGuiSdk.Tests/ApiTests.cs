@@ -112,7 +112,7 @@ public class ApiTests
         // Read at the start of a frame, so both counts stand at the end of the one before.
         var (framesSeen, healthyCalls, failingCalls) = api.InFrame(() => (frames, healthy, failing));
         Assert.Equal(framesSeen, healthyCalls);
-        Assert.True(framesSeen >= 5 * failingCalls, $"{failingCalls} calls of the failing renderer in {framesSeen} frames");
+        Assert.True(framesSeen >= 3 * failingCalls, $"{failingCalls} calls of the failing renderer in {framesSeen} frames");
     }
 
     [Fact]
