@@ -57,10 +57,9 @@ internal sealed class ImGuiFontRepository
         else
         {
             Log.Debug($"Setting up default font: {defaultFont}");
-            // The default spec is added first and left out of the loop, so it is not added twice;
-            // its handle is not stored in FontsById.
+            // The default spec is added first and left out of the loop, so it is not added twice.
             fontSpecsToUse.Remove(defaultFont.Key);
-            ImGuiFontHandle.Create(defaultFont.FontData, defaultFont.Size, defaultFont.GlyphRangeProvider);
+            FontsById[(int)defaultFont.SpecId % FontsById.Length] = ImGuiFontHandle.Create(defaultFont.FontData, defaultFont.Size, defaultFont.GlyphRangeProvider);
         }
 
         foreach (var fontSpec in fontSpecsToUse.Values)

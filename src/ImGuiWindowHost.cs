@@ -94,17 +94,18 @@ public sealed class ImGuiWindowHost : DisposableReactiveObject
         // Cleared before drawing so a request from an earlier frame cannot act twice.
         ctx.CloseRequested = false;
 
+        // Size limits last for one Begin only, so they are applied on every frame.
+        // A missing bound becomes 0 or float.MaxValue, so only the given side is constrained.
+        if (this.minSize.HasValue || this.maxSize.HasValue)
+        {
+            var min = this.minSize ?? new Vector2(0, 0);
+            var max = this.maxSize ?? new Vector2(float.MaxValue, float.MaxValue);
+            ImGui.SetNextWindowSizeConstraints(min, max);
+        }
+
         // ---------- apply layout hints until the first visible frame ----------
         if (this.firstFrame)
         {
-            // A missing bound becomes 0 or float.MaxValue, so only the given side is constrained.
-            if (this.minSize.HasValue || this.maxSize.HasValue)
-            {
-                var min = this.minSize ?? new Vector2(0, 0);
-                var max = this.maxSize ?? new Vector2(float.MaxValue, float.MaxValue);
-                ImGui.SetNextWindowSizeConstraints(min, max);
-            }
-
             if (this.defaultSize.HasValue)
             {
                 ImGui.SetNextWindowSize(this.defaultSize.Value, ImGuiCond.Appearing);

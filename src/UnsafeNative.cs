@@ -34,21 +34,19 @@ namespace LorraLia.ImGuiSdk
 
         /// <summary>
         /// Returns a size large enough to cover both the primary screen and the virtual desktop.
-        /// Example: a virtual desktop at left -1920 with width 3840 gives 3840 + 1920 = 5760.
+        /// Example: a virtual desktop at left -1920 with width 3840 gives 3840.
         /// </summary>
         public static Size GetOsdOverlaySize()
         {
             var primaryWidth = GetMetric(SystemMetric.ScreenWidth);
             var primaryHeight = GetMetric(SystemMetric.ScreenHeight);
 
-            var virtualLeft = GetMetric(SystemMetric.VirtualScreenLeft);
-            var virtualTop = GetMetric(SystemMetric.VirtualScreenTop);
             var virtualWidth = GetMetric(SystemMetric.VirtualScreenWidth);
             var virtualHeight = GetMetric(SystemMetric.VirtualScreenHeight);
 
-            // Include negative offsets so the overlay window covers the whole virtual desktop.
-            var overlayWidth = virtualWidth + Math.Max(0, -virtualLeft);
-            var overlayHeight = virtualHeight + Math.Max(0, -virtualTop);
+            // The virtual size already spans monitors left of or above the primary one.
+            var overlayWidth = virtualWidth;
+            var overlayHeight = virtualHeight;
 
             // Never smaller than the primary screen, even if the virtual metrics report less.
             return new Size(Math.Max(primaryWidth, overlayWidth), Math.Max(primaryHeight, overlayHeight));

@@ -1,3 +1,4 @@
+using System.Numerics;
 using ImGuiNET;
 using PoeShared;
 using Xunit;
@@ -54,6 +55,34 @@ public class WindowTests
         Assert.Equal(("plain", 1), (plainHost.TypeId, plainHost.InstanceId));
         Assert.Equal(Enumerable.Range(first.Frames[0], 3), first.Frames.Take(3));
         Assert.Equal([firstHost, secondHost, plainHost], ImGuiWindowManager.Windows);
+    }
+
+    private sealed class ResizedContent : ICanBeDisplayedInImGui
+    {
+        public List<Vector2> Sizes { get; } = new();
+
+        public void ToImGui()
+        {
+            Sizes.Add(ImGui.GetWindowSize());
+            // As a user's drag would, after the first visible frame.
+            ImGui.SetWindowSize(Sizes.Count % 2 == 0 ? new Vector2(50, 50) : new Vector2(500, 500));
+        }
+    }
+
+    [Fact]
+    public void SizeLimitsHoldAfterTheFirstFrame()
+    {
+        using var api = TestHost.ResolveApi();
+        using var cleanup = api.ClosingAllWindows();
+        var content = new ResizedContent();
+        ImGuiWindowManager.OpenNew(new ImGuiNewWindowArgs
+        {
+            Factory = () => content, TypeId = "limited", TitleBase = "Limited",
+            DefaultSize = new Vector2(150, 150), MinSize = new Vector2(100, 100), MaxSize = new Vector2(200, 200)
+        });
+        TestHost.WaitUntil(() => content.Sizes.Count >= 6);
+
+        Assert.Equal(new[] { 150, 200, 100, 200, 100, 200 }.Select(side => new Vector2(side)), content.Sizes.Take(6));
     }
 
     [Fact]
