@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reactive.Disposables;
 using System.Text;
 using ImGuiNET;
 using SixLabors.ImageSharp;
@@ -98,13 +99,15 @@ public class ApiTests
         var frames = 0;
         var failing = 0;
         var healthy = 0;
-        using var frameCount = api.WhenRender.Subscribe(_ => frames++);
-        using var failingRenderer = api.AddRenderer(() =>
-        {
-            failing++;
-            throw new InvalidOperationException("renderer failed");
-        });
-        using var healthyRenderer = api.AddRenderer(() => healthy++);
+        // Subscribed inside one frame, so no frame can reach one subscription and miss another.
+        using var subscriptions = api.InFrame(() => new CompositeDisposable(
+            api.WhenRender.Subscribe(_ => frames++),
+            api.AddRenderer(() =>
+            {
+                failing++;
+                throw new InvalidOperationException("renderer failed");
+            }),
+            api.AddRenderer(() => healthy++)));
 
         TestHost.WaitUntil(() => failing >= 3);
         api.WaitFrames(3);
