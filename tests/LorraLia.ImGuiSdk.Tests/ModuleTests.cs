@@ -1,5 +1,4 @@
 using LorraLia.Scripting.Services;
-using Unity;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -12,13 +11,9 @@ public class ModuleTests
     public void LoadingTheModuleRegistersTheApiAndItsImport()
     {
         var references = new DefaultReferencesProvider();
-        var container = new UnityContainer();
-        container.RegisterInstance<IDefaultReferencesProvider>(references);
-        var module = new ImGuiModule();
 
-        module.RegisterTypes(container);
-        module.RegisterTypes(container);
-        module.OnInitialized(container);
+        var container = TestHost.LoadModule(references);
+        new ImGuiModule().RegisterTypes(container);
 
         var registration = Assert.Single(container.Registrations, x => x.RegisteredType == typeof(IImGuiExperimentalApi));
         Assert.Equal(typeof(ImGuiExperimentalApi), registration.MappedToType);
