@@ -45,11 +45,8 @@ namespace LorraLia.ImGuiSdk
             var virtualHeight = GetMetric(SystemMetric.VirtualScreenHeight);
 
             // The virtual size already spans monitors left of or above the primary one.
-            var overlayWidth = virtualWidth;
-            var overlayHeight = virtualHeight;
-
             // Never smaller than the primary screen, even if the virtual metrics report less.
-            return new Size(Math.Max(primaryWidth, overlayWidth), Math.Max(primaryHeight, overlayHeight));
+            return new Size(Math.Max(primaryWidth, virtualWidth), Math.Max(primaryHeight, virtualHeight));
         }
     }
 }
