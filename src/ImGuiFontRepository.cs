@@ -1,277 +1,211 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Collections.Immutable;
-using System.Diagnostics.Contracts;
-using System.Reactive;
-using System.Reactive.Concurrency;
-using System.Reactive.Disposables;
-using System.Reactive.Linq;
-using System.Reactive.Subjects;
-using System.Runtime.InteropServices;
-using System.Threading;
-using DynamicData;
-using DynamicData.Kernel;
 using ImGuiNET;
 using PoeShared.Logging;
 using PoeShared.Scaffolding;
 
 namespace LorraLia.ImGuiSdk;
 
-internal struct FontContainer
+internal sealed class ImGuiFontRepository
 {
-    public unsafe FontContainer(ImFont* atlas, string Name, int Size)
-    {
-        Atlas = atlas;
-        this.Name = Name;
-        this.Size = Size;
-    }
-
-    public unsafe ImFont* Atlas { get; }
-    public string Name { get; }
-    public int Size { get; }
-}
-
-internal readonly struct ImFontId : 
-    IComparable<ImFontId>, 
-    IEquatable<uint>,
-    IEquatable<int>,
-    IEquatable<ImFontId>
-{
-    private readonly uint id;
-
-    public ImFontId(uint id)
-    {
-        this.id = id;
-    }
+    private static readonly IFluentLog Log = typeof(ImGuiFontRepository).PrepareLogger();
 
     /// <summary>
-    /// A negative int keeps its bit pattern as a uint, so -1 becomes 4294967295. Converting back to
-    /// int gives -1 again.
+    /// Keyed by font data id and integer size, so two sizes that truncate to the same int share one
+    /// spec.
     /// </summary>
-    public ImFontId(int id)
-    {
-        this.id = (uint) id;
-    }
-    
-    public static implicit operator uint(ImFontId value)
-    {
-        return value.id;
-    }
-
-    public static implicit operator ImFontId(uint value)
-    {
-        return new ImFontId(value);
-    }
-    
-    public static implicit operator int(ImFontId value)
-    {
-        return (int) value.id;
-    }
-
-    public static implicit operator ImFontId(int value)
-    {
-        return new ImFontId(value);
-    }
-
-    public static bool operator ==(ImFontId left, ImFontId right) => left.Equals(right);
-
-    public static bool operator !=(ImFontId left, ImFontId right) => !left.Equals(right);
-
-    public bool Equals(ImFontId other) => id == other.id;
-
-    public bool Equals(uint other) => id.Equals(other);
-
-    public bool Equals(int other) => id.Equals((uint)other);
-
-    public override bool Equals(object obj) => obj is ImFontId other && Equals(other);
+    private readonly Dictionary<ImGuiFontSpecKey, ImGuiFontSpec> FontsByKey = new();
+    private readonly Dictionary<ImFontId, ImFontData> FontDataById = new();
+    /// <summary>
+    /// Handles are stored by SpecId modulo 1024; two specs whose ids differ by a multiple of 1024
+    /// land in the same slot and the later one wins.
+    /// </summary>
+    private readonly ImGuiFontHandle[] FontsById = new ImGuiFontHandle[1024];
 
     /// <summary>
-    /// The unchecked cast keeps hash codes equal to the id's bits for every uint value.
+    /// Set by any add, remove or default change; the overlay checks it each frame and rebuilds the
+    /// atlas when true.
     /// </summary>
-    public override int GetHashCode() => unchecked((int)id);
-    public override string ToString() => id.ToString();
-
-    public int CompareTo(ImFontId other)
-    {
-        return id.CompareTo(other.id);
-    }
-
-    public static IEqualityComparer<ImFontId> Comparer { get; }= new IdEqualityComparer();
-
-    private sealed class IdEqualityComparer : IEqualityComparer<ImFontId>
-    {
-        public bool Equals(ImFontId x, ImFontId y) => x.id == y.id;
-
-        public int GetHashCode(ImFontId obj) => obj.id.GetHashCode();
-    }
-}
-
-internal readonly struct ImFontSpecId : 
-    IComparable<ImFontSpecId>, 
-    IEquatable<uint>,
-    IEquatable<int>,
-    IEquatable<ImFontSpecId>
-{
-    private readonly uint id;
+    private bool isDirty;
+    private ImGuiFontSpec defaultFont;
     
-    public ImFontSpecId(uint id)
-    {
-        this.id = id;
-    }
+    public bool IsDirty() => isDirty;
 
-    public ImFontSpecId(int id)
+    public void MakeDefault(ImGuiFontSpec fontSpec)
     {
-        this.id = (uint) id;
+        Log.Debug($"Default font is being changed: {defaultFont} => {fontSpec}");
+
+        defaultFont = fontSpec;
+        isDirty = true;
     }
     
-    public static implicit operator uint(ImFontSpecId value)
-    {
-        return value.id;
-    }
-
-    public static implicit operator ImFontSpecId(uint value)
-    {
-        return new ImFontSpecId(value);
-    }
-    
-    public static implicit operator int(ImFontSpecId value)
-    {
-        return (int) value.id;
-    }
-
-    public static implicit operator ImFontSpecId(int value)
-    {
-        return new ImFontSpecId(value);
-    }
-
-    public static bool operator ==(ImFontSpecId left, ImFontSpecId right) => left.Equals(right);
-
-    public static bool operator !=(ImFontSpecId left, ImFontSpecId right) => !left.Equals(right);
-
-    public bool Equals(ImFontSpecId other) => id == other.id;
-
-    public bool Equals(uint other) => id.Equals(other);
-
-    public bool Equals(int other) => id.Equals((uint)other);
-
-    public override bool Equals(object? obj) => obj is ImFontSpecId other && Equals(other);
-
-    public override int GetHashCode() => unchecked((int)id);
-    public override string ToString() => id.ToString();
-
-    public int CompareTo(ImFontSpecId other)
-    {
-        return id.CompareTo(other.id);
-    }
-
-    public static IEqualityComparer<ImFontSpecId> Comparer { get; } = new IdEqualityComparer();
-
-    private sealed class IdEqualityComparer : IEqualityComparer<ImFontSpecId>
-    {
-        public bool Equals(ImFontSpecId x, ImFontSpecId y) => x.id == y.id;
-
-        public int GetHashCode(ImFontSpecId obj) => obj.id.GetHashCode();
-    }
-}
-
-internal sealed record ImFontData
-{
-    private static int GlobalIdx = 0;
-    
-    public ImFontData(byte[] fontData, string? name)
-    {
-        // Ids come from a process-wide counter and start at 1. Each instance gets a new id even
-        // when its bytes match another instance.
-        Id = (ImFontId)Interlocked.Increment(ref GlobalIdx);
-        FontData = fontData;
-        Name = name;
-        // The bytes are copied into unmanaged memory so native code can read them at a fixed
-        // address. Nothing shown here frees this block.
-        FontDataPtr = Marshal.AllocHGlobal(fontData.Length);
-        Marshal.Copy(fontData, 0, FontDataPtr, fontData.Length);
-    }
-    
-    public byte[] FontData { get; }
-    public string? Name { get; }
-    public nint FontDataPtr { get; }
-    public ImFontId Id { get; }
-}
-
-internal readonly record struct ImGuiFontSpecKey(ImFontId FontId, int Size);
-
-internal class ImGuiFontGlyphRangeProvider : IImGuiFontGlyphRangeProvider
-{
-    public ImGuiFontRangeType RangeType { get; }
-
-    public ImGuiFontGlyphRangeProvider(ImGuiFontRangeType rangeType)
-    {
-        RangeType = rangeType;
-    }
-
     /// <summary>
-    /// This must run where an ImGui context is current, because it reads the IO font atlas. An
-    /// unknown RangeType throws.
+    /// Clears every handle, then re-adds all fonts to the current atlas; lookups miss until this
+    /// has run after a change.
     /// </summary>
-    public nint GetGlyphRangePtr()
+    public unsafe void Rebuild(ImFontConfig* fontConfig)
     {
-        var ioPtr = ImGui.GetIO();
+        Log.Debug($"Rebuilding fonts, all fonts: {FontsByKey.Select(x => x.Value).DumpToString()}, default: {defaultFont}");
+        isDirty = false;
+        Array.Clear(FontsById);
+        var io = ImGui.GetIO();
+        var fontSpecsToUse = FontsByKey.ToDictionary(x => x.Key, x => x.Value);
+
+        // With no default spec, the built-in font is added first so it becomes the atlas default.
+        if (!defaultFont.IsInitialized)
+        {
+            io.Fonts.AddFontDefault();
+        }
+        else
+        {
+            Log.Debug($"Setting up default font: {defaultFont}");
+            // The default spec is added first and left out of the loop, so it is not added twice.
+            fontSpecsToUse.Remove(defaultFont.Key);
+            FontsById[(int)defaultFont.SpecId % FontsById.Length] = ImGuiFontHandle.Create(defaultFont.FontData, defaultFont.Size, defaultFont.GlyphRangeProvider);
+        }
+
+        foreach (var fontSpec in fontSpecsToUse.Values)
+        {
+            var fontHandle = ImGuiFontHandle.Create(fontSpec.FontData, fontSpec.Size, fontSpec.GlyphRangeProvider);
+            FontsById[(int)fontSpec.SpecId % FontsById.Length] = fontHandle;
+        }
+    }
+
+    public ImGuiFontSpec AddFont(ImFontData fontData, float size, ImGuiFontRangeType fontRangeType)
+    {
+        return AddFont(fontData, size, new ImGuiFontGlyphRangeProvider(fontRangeType));
+    }
+    
+    /// <summary>
+    /// Replaces any font data with the same id, and adds or overwrites the spec for the same id and
+    /// integer size.
+    /// </summary>
+    public ImGuiFontSpec AddFont(ImFontData fontData, float size, IImGuiFontGlyphRangeProvider glyphRangeProvider)
+    {
+        FontDataById[fontData.Id] = fontData;
+        var newFontSpec = CreateFontSpec(fontData, size, glyphRangeProvider);
+
+        Log.Debug($"Added new font: {newFontSpec}");
         
-        return RangeType switch
+        return newFontSpec;
+    }
+
+    public bool RemoveFont(ImGuiFontSpec fontSpec)
+    {
+        if(!FontsByKey.TryRemove(fontSpec.Key, out var old))
         {
-            ImGuiFontRangeType.Default => ioPtr.Fonts.GetGlyphRangesDefault(),
-            ImGuiFontRangeType.Cyrillic => ioPtr.Fonts.GetGlyphRangesCyrillic(),
-            ImGuiFontRangeType.Greek => ioPtr.Fonts.GetGlyphRangesGreek(),
-            ImGuiFontRangeType.Thai => ioPtr.Fonts.GetGlyphRangesThai(),
-            ImGuiFontRangeType.ChineseFull => ioPtr.Fonts.GetGlyphRangesChineseFull(),
-            ImGuiFontRangeType.ChineseSimplifiedCommon => ioPtr.Fonts.GetGlyphRangesChineseSimplifiedCommon(),
-            ImGuiFontRangeType.Japanese => ioPtr.Fonts.GetGlyphRangesJapanese(),
-            ImGuiFontRangeType.Korean => ioPtr.Fonts.GetGlyphRangesKorean(),
-            ImGuiFontRangeType.Vietnamese => ioPtr.Fonts.GetGlyphRangesVietnamese(),
-            _ => throw new ArgumentOutOfRangeException(nameof(RangeType), RangeType, $"Unknown range type: {RangeType}")
-        };
-    }
-}
+            return false;
+        }
 
-public readonly record struct ImGuiFontSpec : IEquatable<ImGuiFontSpec>
-{
-    private static int GlobalIdx = 0;
-
-    internal ImFontData FontData { get; init; }
-    internal IImGuiFontGlyphRangeProvider GlyphRangeProvider { get; init; }
-    public float Size { get; init; }
-    public string? Name => FontData?.Name;
-    /// <summary>
-    /// A default-constructed spec has SpecId 0, and Create never hands out 0, so 0 marks a spec
-    /// that was never created.
-    /// </summary>
-    public bool IsInitialized => SpecId != default;
-    internal ImFontSpecId SpecId { get; init; }
-    internal ImGuiFontSpecKey Key { get; init; }
-
-    internal static ImGuiFontSpec Create(ImFontData fontData, float size, IImGuiFontGlyphRangeProvider glyphRangeProvider)
-    {
-        return new ImGuiFontSpec
+        // Removing the font that was the default resets it, so the next rebuild falls back to the
+        // built-in font.
+        if (defaultFont.SpecId == old.SpecId)
         {
-            SpecId = (ImFontSpecId)Interlocked.Increment(ref GlobalIdx),
-            FontData = fontData, 
-            GlyphRangeProvider = glyphRangeProvider,
-            Size = size,
-            Key = new ImGuiFontSpecKey(fontData.Id, (int) size)
-        };
+            Log.Debug($"Resetting default font as {old} was removed and it was used by default");
+            defaultFont = default;
+        }
+        
+        Log.Debug($"Removed font spec {old}");
+        isDirty = true;
+        return true;
     }
 
-    /// <summary>
-    /// Equality and hashing use only SpecId. Two specs built from the same font and size are still
-    /// different unless they come from the same Create call.
-    /// </summary>
-    public bool Equals(ImGuiFontSpec other)
+    public bool TryGetFont(ImFontData fontData, float size, out ImGuiFontSpec fontSpec)
     {
-        return SpecId.Equals(other.SpecId);
+        // Size is truncated to int, so 13.9 and 13.0 both map to the key for 13.
+        return FontsByKey.TryGetValue(new(fontData.Id, (int)size), out fontSpec);
     }
 
-    public override int GetHashCode()
+    public bool TryGetImFont(ImFontData fontData, float size, out ImFontPtr fontPtr)
     {
-        return SpecId.GetHashCode();
+        if (!TryGetFontHandle(fontData, size, out var fontHandle))
+        {
+            fontPtr = default;
+            return false;
+        }
+
+        fontPtr = fontHandle.FontPtr;
+        return true;
+    }
+
+    public bool TryGetImFont(ImGuiFontSpec fontSpec, out ImFontPtr fontPtr)
+    {
+        if (!TryGetFontHandle(fontSpec, out var fontHandle))
+        {
+            fontPtr = default;
+            return false;
+        }
+        fontPtr = fontHandle.FontPtr;
+        return true;
+    }
+
+    private bool TryGetFontHandle(ImGuiFontSpec fontSpec, out ImGuiFontHandle fontHandle)
+    {
+        var found = FontsById[(int)fontSpec.SpecId % FontsById.Length];
+        // A slot cleared by a rebuild, or never filled, holds a default handle with IsInitialized
+        // false.
+        if (!found.IsInitialized)
+        {
+            fontHandle = default;
+            return false;
+        }
+
+        fontHandle = found;
+        return true;
+    }
+    
+    private bool TryGetFontHandle(ImFontData fontData, float size, out ImGuiFontHandle fontHandle)
+    {
+        if (!FontsByKey.TryGetValue(new(fontData.Id, (int)size), out var found))
+        {
+            fontHandle = default;
+            return false;
+        }
+
+        return TryGetFontHandle(found, out fontHandle);
+    }
+
+    private ImGuiFontSpec CreateFontSpec(ImFontData fontData, float size, IImGuiFontGlyphRangeProvider glyphRangeProvider)
+    {
+        var fontSpec = ImGuiFontSpec.Create(fontData, size, glyphRangeProvider);
+        FontsByKey[fontSpec.Key] = fontSpec;
+        isDirty = true;
+        return fontSpec;
+    }
+
+    private readonly record struct ImGuiFontHandle
+    {
+        public ImFontPtr FontPtr { get; init; }
+        
+        public float Size { get; init; }
+        
+        public bool IsInitialized { get; init; }
+        
+        public static unsafe ImGuiFontHandle Create(ImFontData fontData, float size, IImGuiFontGlyphRangeProvider glyphRangeProvider)
+        {
+            var io = ImGui.GetIO();
+            var glyphRangeIntPtr = glyphRangeProvider.GetGlyphRangePtr();
+
+            var fontConfigPtr = ImGuiNative.ImFontConfig_ImFontConfig();
+            try
+            {
+                // Zero means the atlas does not free the font bytes, so the ImFontData buffer must
+                // stay alive while the atlas uses it.
+                fontConfigPtr->FontDataOwnedByAtlas = 0;
+                var fontAtlasPtr = io.Fonts;
+                var fontPtr = fontAtlasPtr.AddFontFromMemoryTTF(fontData.FontDataPtr, fontData.FontData.Length, size, fontConfigPtr, glyphRangeIntPtr);
+
+                return new()
+                {
+                    Size = size,
+                    FontPtr = fontPtr,
+                    IsInitialized = true
+                };
+            }
+            finally
+            {
+                // The config is destroyed right after AddFontFromMemoryTTF, which has already
+                // copied the config into the atlas.
+                ImGuiNative.ImFontConfig_destroy(fontConfigPtr);
+            }
+        }
     }
 }
