@@ -102,7 +102,7 @@ namespace LorraLia.ImGuiSdk
         {
             // Masks to the low 16 bits, which hold the key code. Keys.Control, Keys.Shift and
             // Keys.Alt live above those bits.
-            var winFormsKey = (int)keys & 65535;
+            var winFormsKey = (int)(keys & Keys.KeyCode);
 
             if (winFormsKey >= ((int) Keys.A) && winFormsKey  <= ((int) Keys.Z))
             {
