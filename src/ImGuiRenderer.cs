@@ -52,8 +52,7 @@ internal class ImGuiRenderer
     
     public Vector2 MeasureText(string text)
     {
-        var result = ImGui.CalcTextSize(text);
-        return result;
+        return ImGui.CalcTextSize(text);
     }
     
     /// <summary>
@@ -61,8 +60,7 @@ internal class ImGuiRenderer
     /// </summary>
     public Vector2 MeasureText(string text, int height)
     {
-        var result = ImGui.CalcTextSize(text);
-        return result;
+        return ImGui.CalcTextSize(text);
     }
 
     public unsafe Vector2 DrawText(string text, Vector2 position, Color color, int height, string? fontName, FontAlign align)
@@ -78,10 +76,9 @@ internal class ImGuiRenderer
         }
         else
         {
-            fontName ??= "";
             // An unknown name falls back to the first font and logs a warning rather than failing
             // the draw.
-            if (!fonts.TryGetValue(fontName, out lastFontContainer!))
+            if (!fonts.TryGetValue(fontName, out lastFontContainer))
             {
                 lastFontContainer = fonts.First().Value;
                 Log.Warn($"Font: {fontName} not found. Using: {lastFontContainer.Name}:{lastFontContainer.Size}");
