@@ -20,11 +20,11 @@ namespace LorraLia.ImGuiSdk;
 
 internal struct FontContainer
 {
-    public unsafe FontContainer(ImFont* atlas, string Name, int Size)
+    public unsafe FontContainer(ImFont* atlas, string name, int size)
     {
         Atlas = atlas;
-        this.Name = Name;
-        this.Size = Size;
+        Name = name;
+        Size = size;
     }
 
     public unsafe ImFont* Atlas { get; }
@@ -183,7 +183,7 @@ internal sealed record ImFontData
     {
         // Ids come from a process-wide counter and start at 1. Each instance gets a new id even
         // when its bytes match another instance.
-        Id = (ImFontId)Interlocked.Increment(ref GlobalIdx);
+        Id = Interlocked.Increment(ref GlobalIdx);
         FontData = fontData;
         Name = name;
         // The bytes are copied into unmanaged memory so native code can read them at a fixed
@@ -253,7 +253,7 @@ public readonly record struct ImGuiFontSpec : IEquatable<ImGuiFontSpec>
     {
         return new ImGuiFontSpec
         {
-            SpecId = (ImFontSpecId)Interlocked.Increment(ref GlobalIdx),
+            SpecId = Interlocked.Increment(ref GlobalIdx),
             FontData = fontData, 
             GlyphRangeProvider = glyphRangeProvider,
             Size = size,
