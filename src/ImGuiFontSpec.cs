@@ -1,3 +1,4 @@
+#nullable enable
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -84,7 +85,7 @@ internal readonly struct ImFontId :
 
     public bool Equals(int other) => id.Equals((uint)other);
 
-    public override bool Equals(object obj) => obj is ImFontId other && Equals(other);
+    public override bool Equals(object? obj) => obj is ImFontId other && Equals(other);
 
     /// <summary>
     /// The unchecked cast keeps hash codes equal to the id's bits for every uint value.

@@ -1,3 +1,4 @@
+#nullable enable
 using System.Collections;
 using System.ComponentModel;
 using System.Drawing;
@@ -225,7 +226,7 @@ public static partial class ImGuiHelper
             }
 
             // Props whose getter throws produce no row at all rather than an error cell.
-            object value;
+            object? value;
             try
             {
                 value = prop.GetValue(obj);
@@ -291,7 +292,7 @@ public static partial class ImGuiHelper
     /// Draws one value cell: a Matrix4x4 as a 4x4 table with its text as tooltip, null as
     /// "&lt;null&gt;", anything else as its text.
     /// </summary>
-    private static void RenderToImGui(object value)
+    private static void RenderToImGui(object? value)
     {
         switch (value)
         {

@@ -1,3 +1,4 @@
+#nullable enable
 using System.Drawing;
 using System.Numerics;
 using LorraLia.ImGuiSdk;

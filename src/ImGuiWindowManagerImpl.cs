@@ -1,3 +1,4 @@
+#nullable enable
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
