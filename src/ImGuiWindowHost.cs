@@ -98,7 +98,7 @@ public sealed class ImGuiWindowHost : DisposableReactiveObject
         // A missing bound becomes 0 or float.MaxValue, so only the given side is constrained.
         if (this.minSize.HasValue || this.maxSize.HasValue)
         {
-            var min = this.minSize ?? new Vector2(0, 0);
+            var min = this.minSize ?? Vector2.Zero;
             var max = this.maxSize ?? new Vector2(float.MaxValue, float.MaxValue);
             ImGui.SetNextWindowSizeConstraints(min, max);
         }
