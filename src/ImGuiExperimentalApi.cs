@@ -242,8 +242,8 @@ public sealed class ImGuiExperimentalApi : DisposableReactiveObject, IScriptingA
 
     public nint GetOrAddImage(string name, Image<Rgba32> image, bool srgb)
     {
-        overlay.AddOrGetImagePointer(name, image, srgb, out var nintPtr);
-        return nintPtr;
+        overlay.AddOrGetImagePointer(name, image, srgb, out var imagePtr);
+        return imagePtr;
     }
 
     public bool RemoveImage(string name)
@@ -362,8 +362,8 @@ public sealed class ImGuiExperimentalApi : DisposableReactiveObject, IScriptingA
             ImGuiHelper.Overlay = overlay;
             ImGuiHelper.CreateTextureFromRgba32 = (name, img) =>
             {
-                overlay.AddOrGetImagePointer(name, img, true, out var intPtr);
-                return intPtr;
+                overlay.AddOrGetImagePointer(name, img, true, out var imagePtr);
+                return imagePtr;
             };
             ImGuiHelper.ReleaseTexture = name =>
             {
