@@ -91,10 +91,10 @@ internal class ImGuiRenderer
             ImGui.PushFont(lastFontContainer.Atlas);
         }
 
-        // -1 means use the font's own size, rounded to the nearest integer.
+        // -1 means use the font's own size.
         if (height == -1)
         {
-            height = Convert.ToInt32(lastFontContainer.Size);
+            height = lastFontContainer.Size;
         }
 
         var size = MeasureText(text, height);
