@@ -190,8 +190,7 @@ internal sealed class ImGuiFontRepository
                 // Zero means the atlas does not free the font bytes, so the ImFontData buffer must
                 // stay alive while the atlas uses it.
                 fontConfigPtr->FontDataOwnedByAtlas = 0;
-                var fontAtlasPtr = io.Fonts;
-                var fontPtr = fontAtlasPtr.AddFontFromMemoryTTF(fontData.FontDataPtr, fontData.FontData.Length, size, fontConfigPtr, glyphRangeIntPtr);
+                var fontPtr = io.Fonts.AddFontFromMemoryTTF(fontData.FontDataPtr, fontData.FontData.Length, size, fontConfigPtr, glyphRangeIntPtr);
 
                 return new()
                 {
